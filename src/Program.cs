@@ -220,7 +220,7 @@ class SaverForm : Form
             wv.CoreWebView2.Navigate(url);
             wv.Focus();
         }
-        catch (Exception ex) { Program.Quit("init error (showing fallback): " + ex.Message); ShowFallback(); }
+        catch (Exception ex) { Program.Log("init error (showing fallback): " + ex.Message); ShowFallback(); }
     }
 
     void ShowFallback()
@@ -235,5 +235,7 @@ class SaverForm : Form
                 ForeColor = ColorTranslator.FromHtml("#7d8fa3"), BackColor = Program.Void,
                 Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Consolas", 11f)
             });
+        // The notice fills the form, so its mouse input goes to the form's own handlers.
+        foreach (Control c in Controls) { c.MouseMove += (s, e) => OnMouseMove(e); c.MouseDown += (s, e) => OnMouseDown(e); }
     }
 }
