@@ -101,8 +101,8 @@ public class SaverTests
     public void PreviewEndsWithZeroWhenTheHostCloses()
     {
         string host = Path.Combine(Program.AppDir(), "../../../../stubs/preview-host");
-        var run = Process.Start(new ProcessStartInfo(host, "2 mono " + typeof(Program).Assembly.Location) { UseShellExecute = false });
-        Assert.True(run.WaitForExit(6000), "the preview outlived its host");
+        var run = Process.Start(new ProcessStartInfo(host, "5 mono " + typeof(Program).Assembly.Location) { UseShellExecute = false });
+        Assert.True(run.WaitForExit(9000), "the preview outlived its host");
         Assert.Equal(0, run.ExitCode);
     }
 
