@@ -22,8 +22,14 @@ public class SaverTests
     static SaverTests()
     {
         var queue = UiThread = new BlockingCollection<Action>();
-        new Thread(() => { foreach (var work in queue.GetConsumingEnumerable()) work(); }) { IsBackground = true }.Start();
-        queue.Add(Application.DoEvents);
+        var ready = new ManualResetEventSlim();
+        new Thread(() =>
+        {
+            Application.DoEvents();
+            ready.Set();
+            foreach (var work in queue.GetConsumingEnumerable()) work();
+        }) { IsBackground = true }.Start();
+        ready.Wait();
     }
 
     public SaverTests()
