@@ -84,7 +84,8 @@ public class SaverTests
         typeof(Control).GetMethod(on, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, new object[] { e });
     }
 
-    static MouseEventArgs Mouse(int x, int y) { return new MouseEventArgs(MouseButtons.None, 0, x, y, 0); }
+    // A move this far from the pointer: Mono may report a move at the pointer as the form appears, and a first move sets the baseline.
+    static MouseEventArgs Mouse(int dx, int dy) { var p = Cursor.Position; return new MouseEventArgs(MouseButtons.None, 0, p.X + dx, p.Y + dy, 0); }
 
     static string LastLogLine() { return File.ReadAllLines(LogFile).Last(); }
 
@@ -137,13 +138,13 @@ public class SaverTests
             {
                 // Not armed yet: the key is ignored and the first move only sets the baseline.
                 Raise(forms[0], "OnKeyDown", new KeyEventArgs(Keys.A));
-                Raise(notice, "OnMouseMove", Mouse(100, 100));
-                Raise(notice, "OnMouseMove", Mouse(300, 300));
+                Raise(notice, "OnMouseMove", Mouse(0, 0));
+                Raise(notice, "OnMouseMove", Mouse(200, 200));
                 return;
             }
-            Raise(notice, "OnMouseMove", Mouse(106, 106));
+            Raise(notice, "OnMouseMove", Mouse(6, 6));
             Assert.DoesNotContain("exit:", File.ReadAllText(LogFile));
-            Raise(notice, "OnMouseMove", Mouse(107, 106));
+            Raise(notice, "OnMouseMove", Mouse(7, 6));
         }, "/s");
         Assert.Contains("init error (showing fallback)", File.ReadAllText(LogFile));
         Assert.EndsWith("exit: form mouse", LastLogLine());
