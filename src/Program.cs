@@ -119,13 +119,13 @@ static class Program
             var g = e.Graphics;
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             int w = f.ClientSize.Width, h = f.ClientSize.Height;
-            using (var p3 = new Pen(Color.FromArgb(160, 95, 230, 255)))
-                for (int i = 1; i <= 7; i++) { float r = h * 0.06f * i; g.DrawEllipse(p3, w / 2f - r * 1.4f, h * 0.42f - r, r * 2.8f, r * 2f); }
+            using (var pen = new Pen(Color.FromArgb(160, 95, 230, 255)))
+                for (int i = 1; i <= 7; i++) { float r = h * 0.06f * i; g.DrawEllipse(pen, w / 2f - r * 1.4f, h * 0.42f - r, r * 2.8f, r * 2f); }
             using (var b = new SolidBrush(Color.FromArgb(255, 162, 74)))
-            using (var fo = new Font("Segoe UI", Math.Max(7f, h / 14f), FontStyle.Bold))
+            using (var font = new Font("Segoe UI", Math.Max(7f, h / 14f), FontStyle.Bold))
             {
-                var sz = g.MeasureString("NEON DRIFT · REVERIE II", fo);
-                g.DrawString("NEON DRIFT · REVERIE II", fo, b, (w - sz.Width) / 2f, h * 0.78f);
+                var sz = g.MeasureString("NEON DRIFT · REVERIE II", font);
+                g.DrawString("NEON DRIFT · REVERIE II", font, b, (w - sz.Width) / 2f, h * 0.78f);
             }
         };
     }
